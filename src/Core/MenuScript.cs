@@ -24,7 +24,7 @@ internal static class MenuScript
     // Our global if it is there, otherwise the no-script reply.
     public const string Probe = $"{Global}||{NoScriptReply}";
 
-    public const string Close = "window.__slmodmenu&&window.__slmodmenu.close()";
+    public const string Close = "window.__soldezomenu&&window.__soldezomenu.close()";
 
     // Every row, every call: the list is set whole, never appended to.
     public static string Set(IEnumerable<MenuRow> rows)
