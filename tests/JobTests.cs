@@ -489,6 +489,8 @@ public sealed class JobTests(Toolkit toolkit)
         Assert.Null(RawDictionary.Learn(Il2CppClassPointerStore<NativeList>.NativeClassPtr));
         Assert.NotNull(RawList.Learn(Il2CppClassPointerStore<NativeList>.NativeClassPtr));
         Assert.Null(RawList.Learn(Il2CppClassPointerStore<NativeDictionary>.NativeClassPtr));
+        Assert.Null(RawList.Learn(Il2CppClassPointerStore<NativeCount>.NativeClassPtr));
+        Assert.Null(RawDictionary.Learn(Il2CppClassPointerStore<NativeCount>.NativeClassPtr));
         Assert.True(RawDictionary.FieldOffset(Il2CppClassPointerStore<NativeList>.NativeClassPtr, "_size") > 0);
         Assert.Equal(-1, RawDictionary.FieldOffset(Il2CppClassPointerStore<NativeList>.NativeClassPtr, "_count"));
     }
@@ -701,6 +703,12 @@ internal sealed class NativeDictionary
     public object? _buckets;
     public object? _entries;
     public int _count;
+}
+
+internal sealed class NativeCount
+{
+    public int _count;
+    public int _size;
 }
 
 internal sealed class NativeList
