@@ -52,7 +52,7 @@ internal sealed class MenuRunner
         while (_mailbox.TryTake(out string message)) Handle(MenuCommand.Parse(message));
 
         // Escape closes the open menu even when the page itself does not have the keyboard.
-        if (_isOpen && Input.GetKeyDown(KeyCode.Escape)) _page.Send("window.__soldezomenu&&window.__soldezomenu.close()");
+        if (_isOpen && Input.GetKeyDown(KeyCode.Escape)) _page.Send(MenuScript.Close);
 
         if (now < _nextSyncAt) return;
         // At now = 3.0 a sync runs and the next is due at 3.25.
