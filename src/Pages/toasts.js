@@ -117,10 +117,10 @@
   function apply(op) {
     var toast = toasts[op.id];
     if (op.op === 'place') box.className = op.pos;
-    else if (op.op === 'show') {
+    else if (op.op === 'show' || (op.op === 'merge' && !toast)) {
       if (toast) drop(toast);
       box.appendChild(make(op).el);
-    } else if (op.op === 'merge' && toast) {
+    } else if (op.op === 'merge') {
       toast.data = op;
       paint(toast);
       arm(toast, op.ms);

@@ -47,7 +47,7 @@ test('toasts: ready, show, merge, replace, remove, clicks, closes and rects', ()
   api.stop();
 });
 
-test('toasts: a toast times out with the count it shows, and not while the pointer rests on it', async () => {
+test('toasts: a toast times out with the count it shows, not while the pointer rests on it, and a later merge shows it again', async () => {
   const { window, document, posted } = page('toasts');
   window.__soldezo.apply([toast(3, { ms: 40, count: 2 }), toast(4, { ms: 40 })]);
   document.querySelectorAll('.soldezo-toast')[1].dispatchEvent(new window.MouseEvent('mouseenter'));
@@ -57,7 +57,10 @@ test('toasts: a toast times out with the count it shows, and not while the point
   document.querySelector('.soldezo-toast').dispatchEvent(new window.MouseEvent('mouseleave'));
   await sleep(120);
   assert.ok(posted.includes('slmod|toolkit|gone|4|1|timeout'));
+  window.__soldezo.apply([{ ...toast(3, { count: 3 }), op: 'merge' }]);
+  const again = document.querySelector('.soldezo-toast .soldezo-title')?.textContent;
   window.__soldezo.stop();
+  assert.equal(again, 'T3×3');
 });
 
 test('typing: a text field taking and letting go of the keyboard, and blur()', async () => {
