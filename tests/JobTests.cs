@@ -93,18 +93,23 @@ public sealed class JobTests(Toolkit toolkit)
         toolkit.Frame();
         Assert.Contains($"\"op\":\"replace\",\"old\":{keyed.Value},\"id\":{swapped.Value}", toolkit.Since(mark));
 
-        var third = Show("Third");
+        var third = Show("Third", () => clicks++);
         var fourth = Show("Fourth");
         var waiting = Show("Waiting");
         toolkit.Frame();
         Assert.DoesNotContain("\"title\":\"Waiting\"", toolkit.Since(mark));
-        toolkit.Frame($"page slmod|toolkit|gone|{third.Value}|1|closed");
+        Assert.True(Toasts.Activate(first));
+        Assert.False(Toasts.Activate(first));
+        toolkit.Frame();
+        Assert.Contains($"{{\"op\":\"remove\",\"id\":{first.Value}}}", toolkit.Since(mark));
         Assert.Contains($"\"op\":\"show\",\"id\":{waiting.Value}", toolkit.Since(mark));
 
-        toolkit.Frame($"page slmod|toolkit|click|{first.Value}");
-        Assert.True(Toasts.Activate(first));
+        var last = Show("Last");
+        toolkit.Frame($"page slmod|toolkit|click|{third.Value}");
+        toolkit.Frame($"page slmod|toolkit|gone|{third.Value}|1|closed");
         Assert.Equal(2, clicks);
-        Close(first, swapped, fourth, waiting);
+        Assert.Contains($"\"op\":\"show\",\"id\":{last.Value}", toolkit.Since(mark));
+        Close(swapped, fourth, waiting, last);
 
         toolkit.Setting<bool>("Toasts", "Enabled").Value = false;
         toolkit.Frame();

@@ -116,21 +116,30 @@ public sealed class ToastRuleTests
     }
 
     [Fact]
-    public void CenterRunsClicksOnTheMainThreadOnly()
+    public void CenterRunsClicksOnTheMainThreadOnlyAndForgetsThemOnceTheirToastHasGone()
     {
         var center = new Center();
         int runs = 0;
         var id = center.Toasts.Show(new ToastRequest("Mod", "A") { OnClick = () => runs++ });
         var failing = center.Toasts.Show(new ToastRequest("Mod", "B") { OnClick = () => throw new InvalidOperationException("boom") });
+        var timedOut = center.Toasts.Show(new ToastRequest("Mod", "D") { OnClick = () => runs++ });
+        var lost = center.Toasts.Show(new ToastRequest("Mod", "E") { OnClick = () => runs++ });
         center.IsMain = false;
         Assert.True(center.Toasts.Activate(id));
         Assert.Equal(0, runs);
         center.Toasts.Pump([]);
         Assert.Equal(1, runs);
+        Assert.False(center.Toasts.Activate(id));
+        Assert.Contains(new PageOp.Remove(id), center.Toasts.Pump([]));
         center.IsMain = true;
         Assert.True(center.Toasts.Activate(failing));
         Assert.Contains("the click action of toast 2 failed", center.Log.Single());
         Assert.False(center.Toasts.Activate(center.Toasts.Show(new ToastRequest("Mod", "C"))));
+        center.Toasts.Gone(timedOut, 1, isClosedByPlayer: false);
+        center.Now = 7000 + ToastBoard.LateMilliseconds;
+        center.Toasts.Pump([]);
+        Assert.False(center.Toasts.Activate(timedOut) || center.Toasts.Activate(lost));
+        Assert.Equal(1, runs);
     }
 
     [Fact]

@@ -101,8 +101,9 @@ internal sealed class ToastCenter
         }
     }
 
-    /// The click on a toast: runs its callback, on the main thread — clicks from another
-    /// thread are deferred to the next pump. Returns whether a callback was found to act on.
+    /// The click on a toast: runs its callback once, on the main thread — clicks from another
+    /// thread are deferred to the next pump — and takes the toast down. Returns whether a
+    /// callback was found to act on.
     public bool Activate(ToastId id)
     {
         Action? action;
@@ -120,6 +121,8 @@ internal sealed class ToastCenter
                 _activations.Enqueue(id);
                 return true;
             }
+
+            TakeDown(id);
         }
 
         // The callback was looked up under the lock but runs after it is released, so mod code
@@ -145,7 +148,11 @@ internal sealed class ToastCenter
     {
         lock (_gate)
         {
-            _board.Dismiss(id, shownCount, isClosedByPlayer, _clock.Milliseconds(), _ops);
+            // A toast that has gone keeps no callback; one shown again with a newer count keeps it.
+            if (_board.Dismiss(id, shownCount, isClosedByPlayer, _clock.Milliseconds(), _ops))
+            {
+                _actions.Set(id, null!);
+            }
         }
     }
 
@@ -161,7 +168,13 @@ internal sealed class ToastCenter
             // Due merges are written before expiry, and both happen before the snapshot, so this
             // pump's ops include them.
             _board.SendDueMerges(now, _ops);
+            int expiredFrom = _ops.Count;
             _board.Expire(now, _ops);
+            foreach (PageOp.Remove expired in _ops.Skip(expiredFrom).OfType<PageOp.Remove>())
+            {
+                _actions.Set(expired.Id, null!);
+            }
+
             raised = [.. _raised];
             activations = [.. _activations];
             ops = PageOp.Coalesce(_ops);
@@ -265,9 +278,20 @@ internal sealed class ToastCenter
             {
                 return;
             }
+
+            TakeDown(id);
         }
 
         RunAction(id, action);
+    }
+
+    /// Forgets a toast's callback and takes the toast off the page and the board, so a waiting
+    /// toast gets its place.
+    private void TakeDown(ToastId id)
+    {
+        _actions.Set(id, null!);
+        _ops.Add(new PageOp.Remove(id));
+        _board.Dismiss(id, 0, isClosedByPlayer: true, _clock.Milliseconds(), _ops);
     }
 
     private void RunAction(ToastId id, Action action)
