@@ -170,9 +170,13 @@ internal sealed class ToastCenter
             _board.SendDueMerges(now, _ops);
             int expiredFrom = _ops.Count;
             _board.Expire(now, _ops);
-            foreach (PageOp.Remove expired in _ops.Skip(expiredFrom).OfType<PageOp.Remove>())
+            // An index loop, as this runs every pump: an expired toast's Remove forgets its callback.
+            for (int i = expiredFrom; i < _ops.Count; i++)
             {
-                _actions.Set(expired.Id, null!);
+                if (_ops[i] is PageOp.Remove expired)
+                {
+                    _actions.Set(expired.Id, null!);
+                }
             }
 
             raised = [.. _raised];
