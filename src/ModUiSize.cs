@@ -22,7 +22,7 @@ public static class ModUiSize
     {
         if (config is null) throw new ArgumentNullException("config");
         Core.UiSize.CheckedName(mod);
-        var setting = config.Bind("Interface", "UiScale", 0, new ConfigDescription(description ?? Core.UiSize.ModDescription(displayName ?? Core.UiSize.DisplayName(mod)), new AcceptableValueRange<int>(0, 200)));
+        var setting = config.Bind("Interface", "UiScale", 0, new ConfigDescription(description ?? Core.UiSize.ModDescription(displayName ?? Core.UiSize.DisplayName(mod)), new AcceptableValueRange<int>(0, Core.UiSize.Max)));
         // hasSent skips the starting 0, so the default sends nothing. Starting at 0, moving to 150
         // sends 150, and moving back to 0 then sends 0.
         var hasSent = false;

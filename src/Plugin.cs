@@ -79,9 +79,8 @@ public sealed class Plugin : BasePlugin
 		OtherPlayers.Log = toolkitLog.Write;
 		// The relay receives only this delegate to center.Show, plus the main-thread check and the
 		// log, and never the center itself.
-		var publish = new Func<ToastRequest, ToastId>(center.Show);
 		Toasts.Relay = new ToastRelay(
-			publish,
+			center.Show,
 			ToastTicker.IsMainThread,
 			toolkitLog.Write);
 		// Listen runs only after the relay is stored in Toasts.Relay.
@@ -89,7 +88,7 @@ public sealed class Plugin : BasePlugin
 		// The toast, Mods menu and game menu pages each get a non-empty script expression as their
 		// second argument. The dock, phone, UI size, typing and API pages pass an empty string.
 		ToastTicker.Page = new WebPage(toolkitLog.Write, "SoldeZo.toasts.js",
-			"window.__soldezo||window.vuplex&&window.vuplex.postMessage('slmod|toolkit|noscript')",
+			ToastScript.Probe,
 			"toast");
 		ToastTicker.Dock = new DockPage(
 			new WebPage(toolkitLog.Write, "SoldeZo.dock.js", "", "HUD dock"));
@@ -100,12 +99,12 @@ public sealed class Plugin : BasePlugin
 		ToastTicker.Api = new WebPage(toolkitLog.Write, "SoldeZo.api.js", "", "page API");
 		ToastTicker.Menu = new MenuRunner(
 			new WebPage(toolkitLog.Write, "SoldeZo.menu.js",
-				"window.__soldezomenu||window.vuplex&&window.vuplex.postMessage('slmod|toolkitmenu|noscript')",
+				MenuScript.Probe,
 				"Mods menu"),
 			toolkitLog.Write);
 		ToastTicker.GameMenu = new GameMenuRunner(
 			new WebPage(toolkitLog.Write, "SoldeZo.gamemenu.js",
-				"window.__soldezogamemenu||window.vuplex&&window.vuplex.postMessage('slmod|toolkitgamemenu|noscript')",
+				GameMenuScript.Probe,
 				"game menu buttons"),
 			toolkitLog.Write);
 		ToastTicker.Log = toolkitLog.Write;
@@ -167,14 +166,14 @@ public sealed class Plugin : BasePlugin
 	/// How big the tool buttons are, from half size through one and a half.
 	/// </summary>
 	private ConfigEntry<int> BindButtonSize() =>
-		Config.Bind("Interface", "HudButtonSize", 80, new ConfigDescription(
+		Config.Bind("Interface", "HudButtonSize", ButtonSize.Default, new ConfigDescription(
 			"How big the tool buttons on the left of the HUD are, in percent, from " +
 			"50 to 150. This covers the buttons mods add there and the game's " +
 			"phone and bag buttons. 100 is the normal size. Changes show right away. " +
 			"Default: 80.\nHUD 左侧工具按钮的大小（百分比），范围 " +
 			"50 到 150。包括模组加在那里的按钮，以及游戏的手机和背包按钮。" +
 			"100 为正常大小。改动会立即生效。默认 80。",
-			new AcceptableValueRange<int>(50, 150)));
+			new AcceptableValueRange<int>(ButtonSize.Min, ButtonSize.Max)));
 
 	/// <summary>
 	/// The three look settings, so <see cref="ApplyLook"/> does not take three
@@ -193,45 +192,21 @@ public sealed class Plugin : BasePlugin
 	/// </summary>
 	private LookEntries BindLook() =>
 		new(
-		Config.Bind("Interface", "HudButtonStyle", "Lamplight", new ConfigDescription(
-			"How the tool buttons on the left of the HUD look, including the buttons mods add there and the " +
-			"game's phone and bag buttons. Lamplight: dark brown buttons with each tool's icon in its own " +
-			"colour. FieldKit: olive canvas buttons with stitching that press down like keys. Signal: dark " +
-			"buttons with each tool's icon lit up in its own colour. Classic: the game's normal grey buttons " +
-			"and icons. Changes show right away. " +
-			"Default: Lamplight.\n" +
-			"HUD 左侧工具按钮的样式，包括模组加在那里的按钮，以及游戏的手机和背包按钮。灯火：深棕色按钮，每个工具的图标各有颜色。" +
-			"野外装备：带缝线的橄榄色帆布按钮，按下时像键盘按键一样下沉。信号灯：深色按钮，每个工具的图标以各自的颜色发光。" +
-			"经典：游戏默认的灰色按钮和图标。改动会立即生效。" +
-			"默认「灯火」。",
+		Config.Bind("Interface", "HudButtonStyle", HudStyle.DefaultStyle, new ConfigDescription(
+			HudStyle.StyleDescription,
 			new AcceptableValueList<string>(HudStyle.Styles),
 			HudStyle.StyleTags())),
-		Config.Bind("Interface", "HudIconColours", "PerTool", new ConfigDescription(
-			"The colour of the icons on the tool buttons. PerTool: each tool's icon has its own colour, so you can find a tool by its colour. One: every " +
-			"icon is amber in Lamplight and bone white in FieldKit. Signal always gives each tool its own " +
-			"colour, and Classic always shows the game's normal icons. " +
-			"Changes show right away. " +
-			"Default: PerTool.\n" +
-			"工具按钮上图标的颜色。按工具区分：每个工具的图标各有颜色，可以凭颜色找到工具。" +
-			"统一颜色：「灯火」中所有图标为琥珀色，「野外装备」中为骨白色。「信号灯」始终按工具区分颜色，" +
-			"「经典」始终显示游戏默认的图标。改动会立即生效。" +
-			"默认「按工具区分」。",
+		Config.Bind("Interface", "HudIconColours", HudStyle.DefaultIconColours, new ConfigDescription(
+			HudStyle.IconColoursDescription,
 			new AcceptableValueList<string>(HudStyle.IconColourChoices),
 			HudStyle.IconColourTags)),
-		Config.Bind("Interface", "HudButtonExtras", true,
-			"Gives Lamplight and Signal the extra details of the FieldKit style: buttons that press down like " +
-			"keys, a moving striped bar on a button with something new, stamped number badges and tooltips " +
-			"that look like paper tags. FieldKit always has them and Classic never does. Changes show right " +
-			"away. Default: on.\n" +
-			"为「灯火」和「信号灯」加上「野外装备」样式的细节：按下时像键盘按键一样下沉的按钮、有新内容的按钮底部" +
-			"会动的条纹、盖章样式的数字角标，以及纸签样式的提示。「野外装备」始终带有这些细节，「经典」从不带有。" +
-			"改动会立即生效。默认开启。"));
+		Config.Bind("Interface", "HudButtonExtras", HudStyle.DefaultExtras, HudStyle.ExtrasDescription));
 
 	/// <summary>
 	/// How big mod windows are, as whole percent of their expected size.
 	/// </summary>
 	private ConfigEntry<int> BindUiScale() =>
-		Config.Bind("Interface", "UiScale", 100, new ConfigDescription(
+		Config.Bind("Interface", "UiScale", UiSize.Default, new ConfigDescription(
 			"How big mod windows, panels and toasts are, in percent, from 75 to 200. " +
 			"Changes show right away in every mod that supports this setting. A window only grows as far as it " +
 			"still fits on the screen, so a big window such as the Mods screen barely gets bigger past about " +
@@ -242,7 +217,7 @@ public sealed class Plugin : BasePlugin
 			"改动会立即在所有支持此设置的模组中生效。窗口只会放大到屏幕还放得下为止，所以像「模组」界面这样的大窗口超过 " +
 			"110 左右后几乎不会再变大。有自己界面大小设置的模组会改用那项设置，除非那项设为 0。" +
 			"默认 100。",
-			new AcceptableValueRange<int>(75, 200)));
+			new AcceptableValueRange<int>(UiSize.Min, UiSize.Max)));
 
 	/// <summary>
 	/// Tells the center where toasts appear and how long they stay, and notes
@@ -311,8 +286,8 @@ public sealed class Plugin : BasePlugin
 		/// </summary>
 		public ToastSettings Read() => new(
 			ToastSettings.KnownPosition(Position.Value),
-			Math.Clamp((double)Seconds.Value, 1, 120),
-			Math.Clamp(MaxVisible.Value, 1, 4),
+			Math.Clamp(Seconds.Value, ToastSettings.MinSeconds, ToastSettings.MaxSeconds),
+			Math.Clamp(MaxVisible.Value, 1, ToastSettings.MaxMaxVisible),
 			IsEnabled.Value);
 	}
 }

@@ -16,8 +16,8 @@ internal sealed class DockPage(WebPage page)
     /// <summary>
     /// The size used until Set is called.
     /// </summary>
-    private int _percent = 80;
-    private string _look = HudStyle.SetScript("Lamplight", "PerTool", true);
+    private int _percent = ButtonSize.Default;
+    private string _look = HudStyle.SetScript(HudStyle.DefaultStyle, HudStyle.DefaultIconColours, HudStyle.DefaultExtras);
 
     /// <summary>Puts it in and remembers, so a page that was put in again can be sent the things that were said while it was away.</summary>
     public void Install()

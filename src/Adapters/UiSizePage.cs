@@ -22,7 +22,7 @@ internal sealed class UiSizePage
     /// drop them.
     /// </summary>
     private bool _hasInstalled;
-    private int _percent = 100;
+    private int _percent = UiSize.Default;
 
     public UiSizePage(WebPage page)
     {
