@@ -45,7 +45,7 @@ public sealed class RawDictionary
 
     private static bool IsEntryArray(IntPtr arrayClass)
     {
-        if (IL2CPP.il2cpp_array_element_size(arrayClass) != 24)
+        if (IL2CPP.il2cpp_array_element_size(arrayClass) != EntrySize)
             return false;
         var entryClass = IL2CPP.il2cpp_class_get_element_class(arrayClass);
         if (entryClass == IntPtr.Zero)
@@ -59,7 +59,7 @@ public sealed class RawDictionary
         int value = FieldOffset(entryClass, "value");
         // Accepts the entry class only when "key" is 8 bytes and "value" 16 bytes past "hashCode",
         // matching the element size checked above.
-        return key == hashCode + 8 && value == hashCode + 16;
+        return key == hashCode + KeyAt && value == hashCode + ValueAt;
     }
 
     /// <summary>
