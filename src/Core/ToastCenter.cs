@@ -14,7 +14,7 @@ namespace SoldeZo.Core;
 internal sealed class ToastCenter
 {
     private readonly object _gate = new();
-    private readonly ClickActions _actions = new(capacity: 500);
+    private readonly ClickActions _actions = new(capacity: ClickActions.DefaultCapacity);
     private readonly ToastBoard _board;
     private readonly Action<string> _log;
     private readonly Func<bool> _isMainThread;

@@ -47,8 +47,8 @@ internal sealed class ToastItems : IEquatable<ToastItems>
         // give 12, and if none survive, the shared None is returned.
         List<ToastItem> clamped =
         [
-            .. items.Where(item => item is not null && !string.IsNullOrEmpty(item.Label)).Take(12
-            ).Select(item => item with { Icon = string.IsNullOrEmpty(item.Icon) ? null : item.Icon, Count = Math.Max(0, item.Count) })
+            .. items.Where(item => item is not null && !string.IsNullOrEmpty(item.Label)).Take(ToastItem.Max)
+            .Select(item => item with { Icon = string.IsNullOrEmpty(item.Icon) ? null : item.Icon, Count = Math.Max(0, item.Count) })
         ];
 
         return clamped.Count == 0
