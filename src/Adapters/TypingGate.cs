@@ -6,6 +6,7 @@
  * each frame and ends the typing on a click away from the game's UI. Apply must run before the
  * camera is blocked; without it only the hotkeys are held.
  */
+using SoldeZo.Core;
 using SoldeZo.Game;
 using SoldeZo.Web;
 using GameCore.HotUpdate.Battle.Show;
@@ -87,7 +88,7 @@ internal static class TypingGate
             return;
         // The script blurs the box only when the page has defined that object. The flag is cleared
         // even when page is null.
-        page?.Send("window.__soldezotyping&&window.__soldezotyping.blur()");
+        page?.Send(TypingScript.Blur);
         Set(false);
     }
 
