@@ -65,12 +65,12 @@ public static class ShareCodec
         string mark = Regex.Escape(prefix);
         // The first place the prefix appears with at least one code character after it wins. The
         // code ends at the first character outside the set.
-        Match string_ = Regex.Match(Regex.Replace(pasted, @"\s+", ""), mark + CodeChars, RegexOptions.CultureInvariant);
-        if (!string_.Success) return (null, ShareProblem.NotACode);
+        Match code = Regex.Match(Regex.Replace(pasted, @"\s+", ""), mark + CodeChars, RegexOptions.CultureInvariant);
+        if (!code.Success) return (null, ShareProblem.NotACode);
 
         try
         {
-            string base64 = string_.Groups[1].Value.Replace('-', '+').Replace('_', '/');
+            string base64 = code.Groups[1].Value.Replace('-', '+').Replace('_', '/');
             // The padding is put back to a multiple of four: a code of length 6 gets "==", and
             // length 8 gets none. A length that leaves 1 over gets three, which FromBase64String
             // rejects with FormatException, so it is reported as Broken.
