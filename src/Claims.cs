@@ -78,10 +78,9 @@ public static class Claims
 	{
 		return (rows ?? throw new ArgumentNullException(nameof(rows))).Select(row =>
 		{
-			var one = row;
 			// Ids are compared after formatting, so with T as object the rows 5 and "5" both
 			// become "5" and are kept once.
-			return one is null ? throw new ArgumentException("a row id is null") : Text(one);
+			return row is null ? throw new ArgumentException("a row id is null") : Text(row);
 		}).Distinct(StringComparer.Ordinal).ToList();
 	}
 	private static IReadOnlyList<string> Entries<T>(IEnumerable<T> entries)
