@@ -24,9 +24,7 @@ public static class GameNames
             return null;
         try
         {
-            // The key is known to be non-empty here, so the null-forgiving operator only satisfies
-            // the compiler.
-            return Translated(key!, config.GetLocalTxt(key));
+            return Translated(key, config.GetLocalTxt(key));
         }
         catch (Exception)
         {
@@ -43,7 +41,7 @@ public static class GameNames
             return null;
         try
         {
-            return Translated(key!, config.GetLocalTxtByLanguage(key, language));
+            return Translated(key, config.GetLocalTxtByLanguage(key, language));
         }
         catch (Exception)
         {
