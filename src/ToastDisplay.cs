@@ -1,8 +1,6 @@
 /*
  * Declares the purposes a toast can show and the screen places where it can appear.
  */
-using UnityEngine;
-
 namespace SoldeZo;
 
 /// <summary>What a toast is for.</summary>

@@ -4,7 +4,6 @@
  * only kept for when it happens.
  */
 using SoldeZo.Core;
-using SoldeZo.Game;
 using SoldeZo.Web;
 
 namespace SoldeZo.Adapters;

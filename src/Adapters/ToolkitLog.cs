@@ -8,7 +8,6 @@
 using System;
 using System.IO;
 using BepInEx.Logging;
-using SoldeZo.Game;
 
 namespace SoldeZo.Adapters;
 

@@ -4,8 +4,6 @@
  */
 namespace SoldeZo.Core;
 
-#pragma warning disable UNT0014, CS0162
-
 /// <summary>A setting that can be saved as text and read back.</summary>
 internal interface IRuleSetting
 {

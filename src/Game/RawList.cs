@@ -3,7 +3,6 @@
  * "_items" and "_size" through RawDictionary.FieldOffset. It returns null when the class pointer
  * is zero or either offset is zero or below, including -1 for a missing field.
  */
-using Il2CppInterop.Runtime;
 using System;
 
 namespace SoldeZo.Game;

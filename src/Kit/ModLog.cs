@@ -6,7 +6,6 @@
  */
 using BepInEx;
 using BepInEx.Logging;
-using SoldeZo.Game;
 
 namespace SoldeZo.Kit;
 
