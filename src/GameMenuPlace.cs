@@ -1,8 +1,6 @@
-using UnityEngine;
-
 namespace SoldeZo;
 
-/// <summary>Where in the game's menu a Kit's entry is put.</summary>
+/// <summary>Where in the game's menu a mod's button is put.</summary>
 public enum GameMenuPlace
 {
     /// <summary>At the top of the pause menu.</summary>

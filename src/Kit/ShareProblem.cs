@@ -1,12 +1,9 @@
 /*
  * Declares the distinct reasons a shared code can yield nothing, one value per case.
  */
-using System.IO.Compression;
-using System.Security.Cryptography;
-
 namespace SoldeZo.Kit;
 
-/// <summary>Why <see cref="KitShare.Open"/> produced nothing - each one a different mistake the user can act on.</summary>
+/// <summary>Why <see cref="ShareCodec.Unpack"/> produced nothing - each one a different mistake the user can act on.</summary>
 public enum ShareProblem
 {
     Empty,
