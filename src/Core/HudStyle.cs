@@ -25,8 +25,8 @@ internal static class HudStyle
     /// </summary>
     public const string DefaultStyle = Lamplight;
 
-    // How each tool's icon is coloured under Lamplight and Signal. Under FieldKit the icon is always the
-    // port bone; under Classic it is always the game's own greyscale.
+    // How each tool's icon is coloured under Lamplight and Signal. Under FieldKit the icon is always
+    // bone white; under Classic it is always the game's own greyscale.
     public const string PerTool = "PerTool";   // each tool keeps its own colour (the designed look)
     public const string One = "One";           // every enabled icon is the style's one colour
 
@@ -160,7 +160,7 @@ internal static class HudStyle
         _ => Mix(hue, .58, "#15120e"),
     };
 
-    // The active tool button: FieldKit paints the icon the port bone whatever the colour setting is.
+    // The active tool button: FieldKit paints the icon bone white whatever the colour setting is.
     static string Lit(string style, string hue) => style == FieldKit ? Mix(hue, .62, "#f3ebd1") : hue;
 
     // A two-colour mix rounded half away from zero, each component from two hex digits.
