@@ -50,7 +50,7 @@ public sealed class Plugin : BasePlugin
 		// The toolkit log writes to soldezo.log in the BepInEx root. Its Write is the one
 		// log callback handed to every patcher, page and runner below.
 		var toolkitLog = new ToolkitLog(Log, Path.Combine(Paths.BepInExRootPath, "soldezo.log"));
-		var patch = new Harmony(Guid);
+		var harmony = new Harmony(Guid);
 
 		// Only the lambda below captures the stopwatch, and it only reads the elapsed time. The
 		// center's clock therefore counts milliseconds since Load, alongside the wall-clock UTC
@@ -67,12 +67,12 @@ public sealed class Plugin : BasePlugin
 		WebPage.DefaultIsChinese = GameLanguage.IsChinese;
 		// All these patchers share the one Harmony instance and the log callback. GameKeys
 		// receives them bundled in a PatchKit together with DeviceReads.Session.
-		PageInbox.Apply(patch, toolkitLog.Write);
-		ClickRouting.Apply(patch, toolkitLog.Write);
-		HotkeyGate.Apply(patch, toolkitLog.Write);
-		TypingGate.Apply(patch, toolkitLog.Write);
-		WorldRules.Apply(patch, toolkitLog.Write);
-		GameKeys.Apply(new PatchKit(patch, toolkitLog.Write, DeviceReads.Session));
+		PageInbox.Apply(harmony, toolkitLog.Write);
+		ClickRouting.Apply(harmony, toolkitLog.Write);
+		HotkeyGate.Apply(harmony, toolkitLog.Write);
+		TypingGate.Apply(harmony, toolkitLog.Write);
+		WorldRules.Apply(harmony, toolkitLog.Write);
+		GameKeys.Apply(new PatchKit(harmony, toolkitLog.Write, DeviceReads.Session));
 		// Center is stored before Relay, so a Toasts.Show made in between goes straight to the
 		// center. Once Relay is set, Show prefers it.
 		Toasts.Center = center;

@@ -167,9 +167,9 @@ namespace SoldeZo {
             if (IsOff || (!force && _isScanned)) return;
             _isScanned = true;
             // Every loaded plugin's own configuration is looked through for tagged settings.
-            foreach (var pair in IL2CPPChainloader.Instance.Plugins.Values.ToArray()) {
+            foreach (var info in IL2CPPChainloader.Instance.Plugins.Values.ToArray()) {
                 // Plugins that are not BasePlugin, or that have no configuration, are skipped.
-                var plugin = pair.Instance as BasePlugin;
+                var plugin = info.Instance as BasePlugin;
                 var config = plugin?.Config;
                 if (config == null) continue;
                 foreach (var entry in config.Values.ToArray()) {
@@ -182,7 +182,7 @@ namespace SoldeZo {
                     }
                     // Read without holding the gate: AcceptableValues can run whatever a
                     // plugin wrote into it.
-                    if (isTagged) AddRule(pair.Metadata.GUID, config, entry);
+                    if (isTagged) AddRule(info.Metadata.GUID, config, entry);
                 }
             }
         }

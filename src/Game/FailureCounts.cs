@@ -24,18 +24,18 @@ internal sealed class FailureCounts(int maxLogged)
 
     public string? LineFor(string doing, Exception ex)
     {
-        int again;
+        int count;
         lock (_byDoing)
         {
-            again = _byDoing.TryGetValue(doing, out var earlier) ? earlier + 1 : 1;
-            if (again > MaxLogged)
+            count = _byDoing.TryGetValue(doing, out var earlier) ? earlier + 1 : 1;
+            if (count > MaxLogged)
                 return null;
             // Stored only while under the limit, so the count never passes MaxLogged.
-            _byDoing[doing] = again;
+            _byDoing[doing] = count;
         }
         // Built outside the lock; only the count needs it.
         return MaxLogged == 1
             ? $"failed {doing} (reported once): {ex}"
-            : $"failed {doing} (logged {again} of {MaxLogged}): {ex}";
+            : $"failed {doing} (logged {count} of {MaxLogged}): {ex}";
     }
 }

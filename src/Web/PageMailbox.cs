@@ -285,14 +285,14 @@ public sealed class WebPage
         // The cache is set only after every resource has been read, so a missing resource throws
         // again on the next Install rather than leaving a partial script.
         if (_script != null) return _script;
-        var marked = "";
+        var script = "";
         // The "\n;" between parts ends each part even when it has no final newline or semicolon.
         // Example: ToolkitScripts holding Editor gives the editor script, then "\n;", then the
         // page's own script.
-        foreach (var toolkit in ToolkitScripts) marked += Resource(typeof(WebPage).Assembly, toolkit) + "\n;";
-        marked += Resource(_assembly, _resource);
-        foreach (var extra in ExtraResources) marked += "\n;" + Resource(_assembly, extra);
-        return _script = marked;
+        foreach (var toolkit in ToolkitScripts) script += Resource(typeof(WebPage).Assembly, toolkit) + "\n;";
+        script += Resource(_assembly, _resource);
+        foreach (var extra in ExtraResources) script += "\n;" + Resource(_assembly, extra);
+        return _script = script;
     }
 
     /// <summary>Reads an embedded resource as text.</summary>
