@@ -85,8 +85,8 @@ public sealed class Plugin : BasePlugin
 			toolkitLog.Write);
 		// Listen runs only after the relay is stored in Toasts.Relay.
 		Toasts.Relay.Listen();
-		// The toast, Mods menu and game menu pages each get a non-empty script expression as their
-		// second argument. The dock, phone, UI size, typing and API pages pass an empty string.
+		// The toast, Mods menu and game menu pages each get a non-empty probe, their third
+		// argument. The dock, phone, UI size, typing and API pages pass an empty string.
 		ToastTicker.Page = new WebPage(toolkitLog.Write, "SoldeZo.toasts.js",
 			ToastScript.Probe,
 			"toast");
